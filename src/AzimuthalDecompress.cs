@@ -7,7 +7,6 @@ using Quabetro.INSITE.ClassAdi;
 
 using Elneto.Telemetry.Download.Interfaces;
 using Elneto.Telemetry.Download.Models;
-using Elneto.Telemetry.Download.Configuration;
 using Elneto.FE.Compression.Configuration;
 
 using Elneto.FE.ToolConversion;
@@ -613,7 +612,7 @@ namespace Elneto.FE.Compression
                         totalSource -= deltaBits;
                     }
 
-                    overflow[numberOfBins] = (ushort)Overflow(remainder, deltaBits, totalSource, out remainder);
+                    overflow[numberOfBins] = (ushort)Overflow(remainder, m_configurator[tool].ConfigParameters.BinnedMeasurement[m_strBinnedMeasurement].Type[nBinsIndex].ListProp[unusedList].BitsForDecodingIds, totalSource, out remainder);
 
                     return overflow;
                 }
@@ -769,6 +768,7 @@ namespace Elneto.FE.Compression
                     else if (toolnameFromFauxId == "AZI")
                     {
                         toolnameFromFauxId = ToolConversions.RetrieveToolNameBasedOnToolID(ToolID.ABD);
+                        ToolConversions.RetrieveToolIDBasedOnToolName(toolnameFromFauxId, ref tool);
 
                         if (m_bInterleavingEnabled)
                         {
@@ -1184,12 +1184,12 @@ namespace Elneto.FE.Compression
                 ((IDisposable)this.m_tagUDD).Dispose();
             }
 
-            if(!System.IO.Directory.Exists(ElnetoUtils.GetInsiteDataPath() + @"\ALDInterleaving"))
-                System.IO.Directory.CreateDirectory(ElnetoUtils.GetInsiteDataPath() + @"\ALDInterleaving");
+            if(!System.IO.Directory.Exists(ElnetoUtils.GetInsiteDataPath() + @"/ALDInterleaving"))
+                System.IO.Directory.CreateDirectory(ElnetoUtils.GetInsiteDataPath() + @"/ALDInterleaving");
 
             if (m_oddKeyCounter != null && m_oddKeyCounter.Count > 0)
             {
-                StreamWriter writeKeyCounter = new StreamWriter(ElnetoUtils.GetInsiteDataPath() + @"\ALDInterleaving\ALDInterleavedKeys_Odd_" + ElnetoUtils.DateTimeToELS(DateTime.Now) + ".csv");
+                StreamWriter writeKeyCounter = new StreamWriter(ElnetoUtils.GetInsiteDataPath() + @"/ALDInterleaving/ALDInterleavedKeys_Odd_" + ElnetoUtils.DateTimeToELS(DateTime.Now) + ".csv");
                 foreach (ushort key in m_oddKeyCounter.Keys)
                 {
                     writeKeyCounter.WriteLine(key + "," + m_oddKeyCounter[key]);
@@ -1206,7 +1206,7 @@ namespace Elneto.FE.Compression
             }
             if (m_evenKeyCounter != null && m_evenKeyCounter.Count > 0)
             {
-                StreamWriter writeKeyCounter = new StreamWriter(ElnetoUtils.GetInsiteDataPath() + @"\ALDInterleaving\ALDInterleavedKeys_Even_" + ElnetoUtils.DateTimeToELS(DateTime.Now) + ".csv");
+                StreamWriter writeKeyCounter = new StreamWriter(ElnetoUtils.GetInsiteDataPath() + @"/ALDInterleaving/ALDInterleavedKeys_Even_" + ElnetoUtils.DateTimeToELS(DateTime.Now) + ".csv");
                 foreach (ushort key in m_evenKeyCounter.Keys)
                 {
                     writeKeyCounter.WriteLine(key + "," + m_evenKeyCounter[key]);
@@ -1222,8 +1222,8 @@ namespace Elneto.FE.Compression
 
             if (m_upperKeyTypeCHistogram != null && m_lowerKeyTypeCHistogram != null)
             {
-                StreamWriter upperWrite = new StreamWriter(ElnetoUtils.GetInsiteDataPath() + @"\ALDInterleaving\UpperHistogram_" + ElnetoUtils.DateTimeToELS(DateTime.Now) + ".csv");
-                StreamWriter lowerWrite = new StreamWriter(ElnetoUtils.GetInsiteDataPath() + @"\ALDInterleaving\LowerHistogram_" + ElnetoUtils.DateTimeToELS(DateTime.Now) + ".csv");
+                StreamWriter upperWrite = new StreamWriter(ElnetoUtils.GetInsiteDataPath() + @"/ALDInterleaving/UpperHistogram_" + ElnetoUtils.DateTimeToELS(DateTime.Now) + ".csv");
+                StreamWriter lowerWrite = new StreamWriter(ElnetoUtils.GetInsiteDataPath() + @"/ALDInterleaving/LowerHistogram_" + ElnetoUtils.DateTimeToELS(DateTime.Now) + ".csv");
                 for (int i = 0; i < this.m_upperKeyTypeCHistogram.Length; i++)
                 {
                     upperWrite.WriteLine(i + "," + this.m_upperKeyTypeCHistogram[i]);
