@@ -35,9 +35,8 @@ namespace Elneto.FE.Compression.Tests
             // even key 4: list B pattern 2 (170: deltas 0 0 0 2 2 2 2, minimum -2, resolution 0.25), offset 20 - 16
             Decode(0b10_01_10100_0110010000_100_001, out double[] odd, out string oddMnemonic, out double[] even, out string evenMnemonic);
 
-            // odd bins 100 99 98 97 96 95.25 94.5 93.75 in the even slots
+            // the decoded odd bins stand in the even slots, the even bins in the odd slots
             Assert.Equal(new double[] { 100, 99, 98, 97, 96, 95.25, 94.5, 93.75 }, odd.Where((value, slot) => slot % 2 == 0));
-            // even bins 99.5 99.5 99.5 99.5 101 100.5 100 99.5 in the odd slots
             Assert.Equal(new double[] { 99.5, 99.5, 99.5, 99.5, 101, 100.5, 100, 99.5 }, even.Where((value, slot) => slot % 2 == 1));
             Assert.Equal((100 + 99 + 99.5) / 3, odd[1], 6);
             Assert.Equal((93.75 + 100 + 99.5) / 3, odd[15], 6);
@@ -80,13 +79,8 @@ namespace Elneto.FE.Compression.Tests
             Environment.SetEnvironmentVariable("INSITE_DATA_PATH", dataPath);
             try
             {
-                double[] odd = null, even = null;
-                string oddMnemonic = "", evenMnemonic = "";
-                using (AzimuthalDecompress decompress = new AzimuthalDecompress(ToolID.ABD, true))
-                {
-                    // odd key 6: list C pattern 1 (85), decoding id 0; even key 3: list C uncompressed 42, decoding id 1
-                    decompress.DecodeNewALDAlgorithm(0b0101010_1_10000_0110010000_011_110, 8, true, ref odd, ref oddMnemonic, ref even, ref evenMnemonic);
-                }
+                // odd key 6: list C pattern 1 (85), decoding id 0; even key 3: list C uncompressed 42, decoding id 1
+                Decode(0b0101010_1_10000_0110010000_011_110, out _, out _, out _, out _);
                 Func<string, string[]> read = name => File.ReadAllLines(Directory.GetFiles(Path.Combine(dataPath, "ALDInterleaving"), name + "_*.csv").Single());
                 Assert.Equal(new[] { "6,1" }, read("ALDInterleavedKeys_Odd"));
                 Assert.Equal(new[] { "3,1" }, read("ALDInterleavedKeys_Even"));
