@@ -490,16 +490,16 @@ namespace Elneto.FE.Compression
                 }
             }
         }
-        public double[] Decompress(ulong compressedCounts, ToolID toolID, int unusedList, int numberOfBins)
+        public double[] Decompress(ulong compressedCounts, ToolID toolID, int listIndex, int numberOfBins)
         {
             lock (_locker)
             {
                 InitializeWellAndRun();
-                return Decompress(compressedCounts, toolID, unusedList, numberOfBins, m_strWellName, m_strRunNumber, false);
+                return Decompress(compressedCounts, toolID, listIndex, numberOfBins, m_strWellName, m_strRunNumber, false);
             }
         }
 
-        public double[] Decompress(ulong compressedCounts, ToolID toolID, int unusedList, int numberOfBins, string strWellName, string strRunNumber, bool baseDeltaAlgorithm)
+        public double[] Decompress(ulong compressedCounts, ToolID toolID, int listIndex, int numberOfBins, string strWellName, string strRunNumber, bool baseDeltaAlgorithm)
         {
             lock (_locker)
             {
@@ -509,15 +509,15 @@ namespace Elneto.FE.Compression
                 // belongs to, so both are replaced before validation.
                 if (m_bFauxIDContainsAZI == true)
                 {
-                    m_strBinnedMeasurement = DetermineBinnedMeasurementForMultiAzi(compressedCounts, ref toolID, unusedList, numberOfBins);
+                    m_strBinnedMeasurement = DetermineBinnedMeasurementForMultiAzi(compressedCounts, ref toolID, listIndex, numberOfBins);
                 }
 
                 double[] decompressedData = null;
 
-                if (ValidateParameters(toolID, unusedList, numberOfBins))
+                if (ValidateParameters(toolID, listIndex, numberOfBins))
                 {
                     //retrieve the bit interval and new resolution
-                    ushort[] decompressedIntermediate = DecompressIntermediate(compressedCounts, toolID, unusedList, numberOfBins);
+                    ushort[] decompressedIntermediate = DecompressIntermediate(compressedCounts, toolID, listIndex, numberOfBins);
                     decompressedData = new double[numberOfBins];
 
                     // -999.25 stays in any bin the decoding loop does not reach.
@@ -534,13 +534,13 @@ namespace Elneto.FE.Compression
                         ushort Format = decompressedIntermediate[numberOfBins];
                         int nBinsIndex = CompressionConfig.GetBinIndexFromNumberOfBins(numberOfBins);
 
-                        float MinimumValue = m_configurator[toolID].ConfigParameters.BinnedMeasurement[m_strBinnedMeasurement].Type[nBinsIndex].ListProp[unusedList].StartValueProp.MinimumValue;
-                        float StartResolution = m_configurator[toolID].ConfigParameters.BinnedMeasurement[m_strBinnedMeasurement].Type[nBinsIndex].ListProp[unusedList].StartValueProp.Resolution;
-                        short DeltaMinimum = m_configurator[toolID].ConfigParameters.BinnedMeasurement[m_strBinnedMeasurement].Type[nBinsIndex].ListProp[unusedList].DeltaProp[Format].Minimum;
-                        float DeltaResolution = m_configurator[toolID].ConfigParameters.BinnedMeasurement[m_strBinnedMeasurement].Type[nBinsIndex].ListProp[unusedList].DeltaProp[Format].Resolution;
+                        float MinimumValue = m_configurator[toolID].ConfigParameters.BinnedMeasurement[m_strBinnedMeasurement].Type[nBinsIndex].ListProp[listIndex].StartValueProp.MinimumValue;
+                        float StartResolution = m_configurator[toolID].ConfigParameters.BinnedMeasurement[m_strBinnedMeasurement].Type[nBinsIndex].ListProp[listIndex].StartValueProp.Resolution;
+                        short DeltaMinimum = m_configurator[toolID].ConfigParameters.BinnedMeasurement[m_strBinnedMeasurement].Type[nBinsIndex].ListProp[listIndex].DeltaProp[Format].Minimum;
+                        float DeltaResolution = m_configurator[toolID].ConfigParameters.BinnedMeasurement[m_strBinnedMeasurement].Type[nBinsIndex].ListProp[listIndex].DeltaProp[Format].Resolution;
                         // Location in the config is 1-based. Bins are then visited circularly from
                         // there. Example: 4 bins with location 3 visit indices 2, 3, 0, 1.
-                        ushort StartLocation = (ushort)(m_configurator[toolID].ConfigParameters.BinnedMeasurement[m_strBinnedMeasurement].Type[nBinsIndex].ListProp[unusedList].StartValueProp.Location - 1);
+                        ushort StartLocation = (ushort)(m_configurator[toolID].ConfigParameters.BinnedMeasurement[m_strBinnedMeasurement].Type[nBinsIndex].ListProp[listIndex].StartValueProp.Location - 1);
 
                         decompressedData[StartLocation] = decompressedIntermediate[0] * StartResolution + MinimumValue;
                         ushort previousbin = StartLocation;
@@ -548,7 +548,7 @@ namespace Elneto.FE.Compression
                         for (int i = 1; i < numberOfBins; i++)
                         {
                             // For type C compression, subtract from the previous bin. For everything else, the next bin's difference is relevant to the start bin
-                            if (!baseDeltaAlgorithm || unusedList != 2) { previousbin = StartLocation; }
+                            if (!baseDeltaAlgorithm || listIndex != 2) { previousbin = StartLocation; }
                             StartLocation = GetNextBin(StartLocation, numberOfBins);
 
                             decompressedData[StartLocation] = decompressedData[previousbin] + (decompressedIntermediate[i] + DeltaMinimum) * DeltaResolution;
@@ -583,7 +583,7 @@ namespace Elneto.FE.Compression
         /// last slot, which holds the low key bits. The key is read into index numberOfBins and
         /// used by Decompress as the DeltaProp index.
         /// </summary>
-        public ushort[] DecompressIntermediate(ulong compressedCounts, ToolID tool, int unusedList, int numberOfBins)
+        public ushort[] DecompressIntermediate(ulong compressedCounts, ToolID tool, int listIndex, int numberOfBins)
         {
             lock (_locker)
             {
@@ -591,10 +591,10 @@ namespace Elneto.FE.Compression
                 if (numberOfBins < 2147483647)
                 {
                     int nBinsIndex = CompressionConfig.GetBinIndexFromNumberOfBins(numberOfBins);
-                    ushort sourceBits = (ushort)m_configurator[tool].ConfigParameters.BinnedMeasurement[m_strBinnedMeasurement].Type[nBinsIndex].ListProp[unusedList].StartValueProp.Bits;
+                    ushort sourceBits = (ushort)m_configurator[tool].ConfigParameters.BinnedMeasurement[m_strBinnedMeasurement].Type[nBinsIndex].ListProp[listIndex].StartValueProp.Bits;
                     ushort totalSource = (ushort)(sourceBits +
-                        m_configurator[tool].ConfigParameters.BinnedMeasurement[m_strBinnedMeasurement].Type[nBinsIndex].ListProp[unusedList].BitsPerDelta * (numberOfBins - 1) +
-                         m_configurator[tool].ConfigParameters.BinnedMeasurement[m_strBinnedMeasurement].Type[nBinsIndex].ListProp[unusedList].BitsForDecodingIds);
+                        m_configurator[tool].ConfigParameters.BinnedMeasurement[m_strBinnedMeasurement].Type[nBinsIndex].ListProp[listIndex].BitsPerDelta * (numberOfBins - 1) +
+                         m_configurator[tool].ConfigParameters.BinnedMeasurement[m_strBinnedMeasurement].Type[nBinsIndex].ListProp[listIndex].BitsForDecodingIds);
                     ulong remainder = 0;
                     ushort[] overflow = new ushort[numberOfBins + 1];
                     for (int i = 0; i < numberOfBins + 1; i++)
@@ -604,7 +604,7 @@ namespace Elneto.FE.Compression
 
                     overflow[0] = (ushort)Overflow(compressedCounts, sourceBits, totalSource, out remainder);
                     totalSource -= sourceBits;
-                    ushort deltaBits = m_configurator[tool].ConfigParameters.BinnedMeasurement[m_strBinnedMeasurement].Type[nBinsIndex].ListProp[unusedList].BitsPerDelta;
+                    ushort deltaBits = m_configurator[tool].ConfigParameters.BinnedMeasurement[m_strBinnedMeasurement].Type[nBinsIndex].ListProp[listIndex].BitsPerDelta;
 
                     for (int i = 1; i < numberOfBins; i++)
                     {
@@ -612,7 +612,7 @@ namespace Elneto.FE.Compression
                         totalSource -= deltaBits;
                     }
 
-                    overflow[numberOfBins] = (ushort)Overflow(remainder, m_configurator[tool].ConfigParameters.BinnedMeasurement[m_strBinnedMeasurement].Type[nBinsIndex].ListProp[unusedList].BitsForDecodingIds, totalSource, out remainder);
+                    overflow[numberOfBins] = (ushort)Overflow(remainder, m_configurator[tool].ConfigParameters.BinnedMeasurement[m_strBinnedMeasurement].Type[nBinsIndex].ListProp[listIndex].BitsForDecodingIds, totalSource, out remainder);
 
                     return overflow;
                 }
@@ -684,25 +684,25 @@ namespace Elneto.FE.Compression
             lock (_locker)
             {
                 ToolID tool = (ToolID)0;
-                int unusedList = -1;
+                int listIndex = -1;
                 int numberOfBins = -1;
                 double[] decompressedData = null;
-                this.DecodeFauxId(fauxId, out tool, out unusedList, out numberOfBins);
-                if (ValidateParameters(tool, unusedList, numberOfBins))
+                this.DecodeFauxId(fauxId, out tool, out listIndex, out numberOfBins);
+                if (ValidateParameters(tool, listIndex, numberOfBins))
                 {
-                    decompressedData = this.Decompress(compressedCounts, tool, unusedList, numberOfBins, strWellName, strRunNumber, baseDeltaAlgorithm);
+                    decompressedData = this.Decompress(compressedCounts, tool, listIndex, numberOfBins, strWellName, strRunNumber, baseDeltaAlgorithm);
                 }
                 return decompressedData;
             }
         }
 
-        private string DetermineBinnedMeasurementForMultiAzi(ulong compressedCounts, ref ToolID toolId, int unusedList, int numberOfBins)
+        private string DetermineBinnedMeasurementForMultiAzi(ulong compressedCounts, ref ToolID toolId, int listIndex, int numberOfBins)
         {
             lock (_locker)
             {
                 if (m_tagUDD != null)
                 {
-                    int numberOfDataBits = GetNumberOfDataBits(toolId, unusedList, numberOfBins);
+                    int numberOfDataBits = GetNumberOfDataBits(toolId, listIndex, numberOfBins);
 
                     // GetNumberOfDataBits already adds 4 for AZI ids, so removing them leaves the
                     // position of the 4-bit tool index above the data bits.
@@ -725,13 +725,13 @@ namespace Elneto.FE.Compression
             lock (_locker)
             {
                 ToolID tool = (ToolID)0;
-                int unusedList = -1;
+                int listIndex = -1;
                 int numberOfBins = -1;
-                this.DecodeFauxId(fauxId, out tool, out unusedList, out numberOfBins);
+                this.DecodeFauxId(fauxId, out tool, out listIndex, out numberOfBins);
                 ushort[] decompressedData = null;
-                if (ValidateParameters(tool, unusedList, numberOfBins))
+                if (ValidateParameters(tool, listIndex, numberOfBins))
                 {
-                    decompressedData = this.DecompressIntermediate(compressedCounts, tool, unusedList, numberOfBins);
+                    decompressedData = this.DecompressIntermediate(compressedCounts, tool, listIndex, numberOfBins);
                 }
                 return decompressedData;
             }
@@ -742,7 +742,7 @@ namespace Elneto.FE.Compression
         /// the tool, the bin count with a trailing letter, and the list letter. Any other shape
         /// yields the invalid defaults.
         /// </summary>
-        public void DecodeFauxId(string fauxId, out ToolID tool, out int unusedList, out int numberOfBins)
+        public void DecodeFauxId(string fauxId, out ToolID tool, out int listIndex, out int numberOfBins)
         {
             lock (_locker)
             {
@@ -750,7 +750,7 @@ namespace Elneto.FE.Compression
                 // m_bFauxIDContainsAZI. Later lookups on this instance read both.
                 m_bFauxIDContainsAZI = false;
                 tool = (ToolID)0;
-                unusedList = -1;
+                listIndex = -1;
                 numberOfBins = -1;
 
                 char[] delimiterChars = { '$', '_' };
@@ -796,24 +796,24 @@ namespace Elneto.FE.Compression
                     numberOfBins = Convert.ToInt32(strbinnumber);
                     if (strDecodedFauxId[3] == "A")
                     {
-                        unusedList = 0;
+                        listIndex = 0;
                     }
                     else if (strDecodedFauxId[3] == "B")
                     {
-                        unusedList = 1;
+                        listIndex = 1;
                     }
                     else if (strDecodedFauxId[3] == "C")
                     {
-                        unusedList = 2;
+                        listIndex = 2;
                     }
                 }
 
                 // Every output is reset together, so callers never see a partly valid tool, list
                 // and bin set.
-                if (!ValidateParameters(tool, unusedList, numberOfBins))
+                if (!ValidateParameters(tool, listIndex, numberOfBins))
                 {
                     tool = (ToolID)0;
-                    unusedList = -1;
+                    listIndex = -1;
                     numberOfBins = -1;
                 }
             }
@@ -823,11 +823,11 @@ namespace Elneto.FE.Compression
         /// A static form that returns the binned measurement key and the AZI flag instead of
         /// storing them. Tools missing from the chain leave the key empty.
         /// </summary>
-        public static void DecodeFauxId(string fauxId, bool Interleaved, out ToolID tool, out int unusedList, out int numberOfBins, out string strBinnedMeasurement, out bool bFauxIDContainsAZI)
+        public static void DecodeFauxId(string fauxId, bool Interleaved, out ToolID tool, out int listIndex, out int numberOfBins, out string strBinnedMeasurement, out bool bFauxIDContainsAZI)
         {
             bFauxIDContainsAZI = false;
             tool = (ToolID)0;
-            unusedList = -1;
+            listIndex = -1;
             numberOfBins = -1;
             strBinnedMeasurement = "";
 
@@ -888,22 +888,22 @@ namespace Elneto.FE.Compression
                 numberOfBins = Convert.ToInt32(strbinnumber);
                 if (strDecodedFauxId[3] == "A")
                 {
-                    unusedList = 0;
+                    listIndex = 0;
                 }
                 else if (strDecodedFauxId[3] == "B")
                 {
-                    unusedList = 1;
+                    listIndex = 1;
                 }
                 else if (strDecodedFauxId[3] == "C")
                 {
-                    unusedList = 2;
+                    listIndex = 2;
                 }
             }
 
-            if (!ValidateParameters(tool, unusedList, numberOfBins))
+            if (!ValidateParameters(tool, listIndex, numberOfBins))
             {
                 tool = (ToolID)0;
-                unusedList = -1;
+                listIndex = -1;
                 numberOfBins = -1;
             }
         }
@@ -912,18 +912,18 @@ namespace Elneto.FE.Compression
         /// The reverse of DecodeFauxId. It returns an empty string when the arguments fail
         /// validation.
         /// </summary>
-        public static string EncodeFauxId(ToolID tool, int unusedList, int numberOfBins)
+        public static string EncodeFauxId(ToolID tool, int listIndex, int numberOfBins)
         {
             string fauxId = "";
-            if (ValidateParameters(tool, unusedList, numberOfBins))
+            if (ValidateParameters(tool, listIndex, numberOfBins))
             {
                 string toolname = ToolConversions.RetrieveToolNameBasedOnToolID(tool);
                 string set = "?";
-                if (unusedList == 0)
+                if (listIndex == 0)
                     set = "A";
-                else if (unusedList == 1)
+                else if (listIndex == 1)
                     set = "B";
-                else if (unusedList == 2)
+                else if (listIndex == 2)
                     set = "C";
 
                 fauxId = string.Format("${0}_{1}B_{2}", toolname, numberOfBins, set);
@@ -936,17 +936,17 @@ namespace Elneto.FE.Compression
         /// plus the key bits. It is -1 if any of these is zero or the arguments are invalid. AZI
         /// ids add the 4-bit tool index.
         /// </summary>
-        public int GetNumberOfDataBits(ToolID tool, int unusedList, int numberOfBins)
+        public int GetNumberOfDataBits(ToolID tool, int listIndex, int numberOfBins)
         {
             lock (_locker)
             {
                 int numberOfBits = -1;
-                if (ValidateParameters(tool, unusedList, numberOfBins))
+                if (ValidateParameters(tool, listIndex, numberOfBins))
                 {
                     int nBinsIndex = CompressionConfig.GetBinIndexFromNumberOfBins(numberOfBins);
-                    ushort sourceBits = m_configurator[tool].ConfigParameters.BinnedMeasurement[m_strBinnedMeasurement].Type[nBinsIndex].ListProp[unusedList].StartValueProp.Bits;
-                    ushort deltaBits = m_configurator[tool].ConfigParameters.BinnedMeasurement[m_strBinnedMeasurement].Type[nBinsIndex].ListProp[unusedList].BitsPerDelta;
-                    ushort encoderBits = m_configurator[tool].ConfigParameters.BinnedMeasurement[m_strBinnedMeasurement].Type[nBinsIndex].ListProp[unusedList].BitsForDecodingIds;
+                    ushort sourceBits = m_configurator[tool].ConfigParameters.BinnedMeasurement[m_strBinnedMeasurement].Type[nBinsIndex].ListProp[listIndex].StartValueProp.Bits;
+                    ushort deltaBits = m_configurator[tool].ConfigParameters.BinnedMeasurement[m_strBinnedMeasurement].Type[nBinsIndex].ListProp[listIndex].BitsPerDelta;
+                    ushort encoderBits = m_configurator[tool].ConfigParameters.BinnedMeasurement[m_strBinnedMeasurement].Type[nBinsIndex].ListProp[listIndex].BitsForDecodingIds;
                     if (sourceBits > 0 && deltaBits > 0 && encoderBits > 0)
                     {
                         numberOfBits = sourceBits + (numberOfBins - 1) * deltaBits + encoderBits;
@@ -966,31 +966,31 @@ namespace Elneto.FE.Compression
             lock (_locker)
             {
                 ToolID tool = (ToolID)0;
-                int unusedList = -999;
+                int listIndex = -999;
                 int numberOfBins = -999;
-                this.DecodeFauxId(fauxId, out tool, out unusedList, out numberOfBins);
+                this.DecodeFauxId(fauxId, out tool, out listIndex, out numberOfBins);
                 int numberOfBits = -1;
-                if (ValidateParameters(tool, unusedList, numberOfBins))
+                if (ValidateParameters(tool, listIndex, numberOfBins))
                 {
-                    numberOfBits = this.GetNumberOfDataBits(tool, unusedList, numberOfBins);
+                    numberOfBits = this.GetNumberOfDataBits(tool, listIndex, numberOfBins);
                 }
                 return numberOfBits;
             }
         }
 
-        public static void GetNumberInputOutputDataBits(ToolID tool, bool Interleaved, int unusedList, int numberOfBins, string strBinnedMeasurement, bool bFauxIDContainsAZI, out int inputBits, out int outputBits)
+        public static void GetNumberInputOutputDataBits(ToolID tool, bool Interleaved, int listIndex, int numberOfBins, string strBinnedMeasurement, bool bFauxIDContainsAZI, out int inputBits, out int outputBits)
         {
             inputBits = -1;
             outputBits = -1;
-            if (ValidateParameters(tool, unusedList, numberOfBins))
+            if (ValidateParameters(tool, listIndex, numberOfBins))
             {
                 int nBinsIndex = CompressionConfig.GetBinIndexFromNumberOfBins(numberOfBins);
 
                 CompressionConfig m_configurator = new CompressionConfig(ToolConversions.RetrieveToolNameBasedOnToolID(tool), Interleaved);
 
-                ushort sourceBits = m_configurator.ConfigParameters.BinnedMeasurement[strBinnedMeasurement].Type[nBinsIndex].ListProp[unusedList].StartValueProp.Bits;
-                ushort deltaBits = m_configurator.ConfigParameters.BinnedMeasurement[strBinnedMeasurement].Type[nBinsIndex].ListProp[unusedList].BitsPerDelta;
-                ushort encoderBits = m_configurator.ConfigParameters.BinnedMeasurement[strBinnedMeasurement].Type[nBinsIndex].ListProp[unusedList].BitsForDecodingIds;
+                ushort sourceBits = m_configurator.ConfigParameters.BinnedMeasurement[strBinnedMeasurement].Type[nBinsIndex].ListProp[listIndex].StartValueProp.Bits;
+                ushort deltaBits = m_configurator.ConfigParameters.BinnedMeasurement[strBinnedMeasurement].Type[nBinsIndex].ListProp[listIndex].BitsPerDelta;
+                ushort encoderBits = m_configurator.ConfigParameters.BinnedMeasurement[strBinnedMeasurement].Type[nBinsIndex].ListProp[listIndex].BitsForDecodingIds;
                 if (sourceBits > 0 && deltaBits > 0 && encoderBits > 0)
                 {
                     inputBits = sourceBits + (numberOfBins - 1) * deltaBits + encoderBits;
@@ -1010,12 +1010,12 @@ namespace Elneto.FE.Compression
          public static void GetNumberInputOutputDataBitsAndImageName(string fauxId, bool Interleaved, out int inputBits, out int outputBits, out string imageName)
         {
             ToolID tool = (ToolID)0;
-            int unusedList = -999;
+            int listIndex = -999;
             int numberOfBins = -999;
             string strBinnedMeasurement = "";
             bool bFauxIDContainsAZI = false;
 
-            DecodeFauxId(fauxId, Interleaved, out tool, out unusedList, out numberOfBins, out strBinnedMeasurement, out bFauxIDContainsAZI);
+            DecodeFauxId(fauxId, Interleaved, out tool, out listIndex, out numberOfBins, out strBinnedMeasurement, out bFauxIDContainsAZI);
 
             imageName = ToolConversions.RetrieveToolNameBasedOnToolID(tool) + " Image";
 
@@ -1025,9 +1025,9 @@ namespace Elneto.FE.Compression
             }
             inputBits = -1;
             outputBits = -1;
-            if (ValidateParameters(tool, unusedList, numberOfBins))
+            if (ValidateParameters(tool, listIndex, numberOfBins))
             {
-               GetNumberInputOutputDataBits(tool, Interleaved, unusedList, numberOfBins, strBinnedMeasurement, bFauxIDContainsAZI, out inputBits, out outputBits);
+               GetNumberInputOutputDataBits(tool, Interleaved, listIndex, numberOfBins, strBinnedMeasurement, bFauxIDContainsAZI, out inputBits, out outputBits);
             }
         }
 
@@ -1083,14 +1083,14 @@ namespace Elneto.FE.Compression
             lock (_locker)
             {
                 ToolID tool = (ToolID)0;
-                int unusedList = -999;
+                int listIndex = -999;
                 int numberOfBins = -999;
-                this.DecodeFauxId(fauxId, out tool, out unusedList, out numberOfBins);
+                this.DecodeFauxId(fauxId, out tool, out listIndex, out numberOfBins);
                 ushort BitsPerDelta = 0;
-                if (ValidateParameters(tool, unusedList, numberOfBins))
+                if (ValidateParameters(tool, listIndex, numberOfBins))
                 {
                     int nBinsIndex = CompressionConfig.GetBinIndexFromNumberOfBins(numberOfBins);
-                    BitsPerDelta = (ushort)m_configurator[tool].ConfigParameters.BinnedMeasurement[m_strBinnedMeasurement].Type[nBinsIndex].ListProp[unusedList].BitsPerDelta;
+                    BitsPerDelta = (ushort)m_configurator[tool].ConfigParameters.BinnedMeasurement[m_strBinnedMeasurement].Type[nBinsIndex].ListProp[listIndex].BitsPerDelta;
                 }
                 return Convert.ToInt32(BitsPerDelta);
             }
@@ -1102,15 +1102,15 @@ namespace Elneto.FE.Compression
             {
                 int numberOfDataIntervalsInListForThisFauxId = -1;
                 ToolID tool = (ToolID)0;
-                int unusedList = -999;
+                int listIndex = -999;
                 int numberOfBins = -999;
-                this.DecodeFauxId(fauxId, out tool, out unusedList, out numberOfBins);
-                if (ValidateParameters(tool, unusedList, numberOfBins))
+                this.DecodeFauxId(fauxId, out tool, out listIndex, out numberOfBins);
+                if (ValidateParameters(tool, listIndex, numberOfBins))
                 {
                     int nBinsIndex = CompressionConfig.GetBinIndexFromNumberOfBins(numberOfBins);
-                    ushort StartBit = m_configurator[tool].ConfigParameters.BinnedMeasurement[m_strBinnedMeasurement].Type[nBinsIndex].ListProp[unusedList].StartValueProp.Bits;
-                    ushort DeltaBitsNum = m_configurator[tool].ConfigParameters.BinnedMeasurement[m_strBinnedMeasurement].Type[nBinsIndex].ListProp[unusedList].BitsPerDelta;
-                    ushort KeyBits = m_configurator[tool].ConfigParameters.BinnedMeasurement[m_strBinnedMeasurement].Type[nBinsIndex].ListProp[unusedList].BitsForDecodingIds;
+                    ushort StartBit = m_configurator[tool].ConfigParameters.BinnedMeasurement[m_strBinnedMeasurement].Type[nBinsIndex].ListProp[listIndex].StartValueProp.Bits;
+                    ushort DeltaBitsNum = m_configurator[tool].ConfigParameters.BinnedMeasurement[m_strBinnedMeasurement].Type[nBinsIndex].ListProp[listIndex].BitsPerDelta;
+                    ushort KeyBits = m_configurator[tool].ConfigParameters.BinnedMeasurement[m_strBinnedMeasurement].Type[nBinsIndex].ListProp[listIndex].BitsForDecodingIds;
                     // Adding 3 before dividing by 4 rounds the bit count up to whole 4-bit
                     // intervals. Example: 27 bits gives 30/4 = 7.
                     numberOfDataIntervalsInListForThisFauxId = (3 + StartBit + KeyBits + (numberOfBins - 1) * DeltaBitsNum) / 4;
@@ -1123,14 +1123,14 @@ namespace Elneto.FE.Compression
             }
         }
 
-        private static bool ValidateParameters(ToolID tool, int unusedList, int numberOfBins)
+        private static bool ValidateParameters(ToolID tool, int listIndex, int numberOfBins)
         {
             // Only the low byte of the tool id is tested against 0. Tool 57 is also rejected.
             if ((byte)tool == 0 || tool == (ToolID)57)
             {
                 return false;
             }
-            if (unusedList < 0 || unusedList > 2)
+            if (listIndex < 0 || listIndex > 2)
             {
                 return false;
             }
@@ -1150,21 +1150,21 @@ namespace Elneto.FE.Compression
             {
                 float averageBitValue = 0;
                 ToolID tool = (ToolID)0;
-                int unusedList = -1;
+                int listIndex = -1;
                 int numberOfBins = -1;
-                this.DecodeFauxId(fauxId, out tool, out unusedList, out numberOfBins);
-                if (ValidateParameters(tool, unusedList, numberOfBins))
+                this.DecodeFauxId(fauxId, out tool, out listIndex, out numberOfBins);
+                if (ValidateParameters(tool, listIndex, numberOfBins))
                 {
                     int nBinsIndex = CompressionConfig.GetBinIndexFromNumberOfBins(numberOfBins);
                     // Picks the stored average bit value for the new or old bit split. It stays 0
                     // when the faux id does not validate.
                     if (newBitSplit)
                     {
-                        averageBitValue = m_configurator[tool].ConfigParameters.BinnedMeasurement[m_strBinnedMeasurement].Type[nBinsIndex].ListProp[unusedList].NewBitSplitAverageBitValue;
+                        averageBitValue = m_configurator[tool].ConfigParameters.BinnedMeasurement[m_strBinnedMeasurement].Type[nBinsIndex].ListProp[listIndex].NewBitSplitAverageBitValue;
                     }
                     else
                     {
-                        averageBitValue = m_configurator[tool].ConfigParameters.BinnedMeasurement[m_strBinnedMeasurement].Type[nBinsIndex].ListProp[unusedList].OldBitSplitAverageBitValue;
+                        averageBitValue = m_configurator[tool].ConfigParameters.BinnedMeasurement[m_strBinnedMeasurement].Type[nBinsIndex].ListProp[listIndex].OldBitSplitAverageBitValue;
                     }
 
                 }
