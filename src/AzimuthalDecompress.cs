@@ -246,7 +246,7 @@ namespace Elneto.FE.Compression
                 evenActualDelta = PostProcessDelta(evenRawDelta, parameters);
 
                 //create the compressed count for Decompress function
-                ulong evenompressedCount = 
+                ulong evenCompressedCount = 
                     ( ( ( (ulong)(evenDeltaOrSensor)  << (int)((numberOfBins - 1) * parameters.TargetDeltaBits) ) | evenActualDelta ) << parameters.TargetKeyBits ) | parameters.EncodingKey;
                 
                 if (parameters.Mnemonic.Equals("$ALD_8B_C")) // type C
@@ -256,7 +256,7 @@ namespace Elneto.FE.Compression
                     else
                         m_lowerKeyTypeCHistogram[evenActualDelta] += 1;
                 }
-                even = Decompress(evenompressedCount, parameters.Mnemonic, baseDelta);
+                even = Decompress(evenCompressedCount, parameters.Mnemonic, baseDelta);
 
                 evenImage = null;
                 if (even != null)
@@ -334,17 +334,17 @@ namespace Elneto.FE.Compression
         /// table, and NONE passes the raw bits through. A pattern index past the table yields
         /// ulong.MaxValue.
         /// </summary>
-        private ulong PostProcessDelta(ulong delta, InterleavedKeyParameters paramters)
+        private ulong PostProcessDelta(ulong delta, InterleavedKeyParameters parameters)
         {
-            if (paramters.CompressionType == CompressionType.MULTIPLIER)
+            if (parameters.CompressionType == CompressionType.MULTIPLIER)
             {
-                return GetActualDeltaFromMultiplier(delta, paramters.TargetDeltaBits, paramters.Multiplier);
+                return GetActualDeltaFromMultiplier(delta, parameters.TargetDeltaBits, parameters.Multiplier);
             }
-            else if (paramters.CompressionType == CompressionType.PATTERN)
+            else if (parameters.CompressionType == CompressionType.PATTERN)
             {
-                if (delta < (ulong)paramters.Pattern.Length)
+                if (delta < (ulong)parameters.Pattern.Length)
                 {
-                    return paramters.Pattern[delta];
+                    return parameters.Pattern[delta];
                 }
                 else
                 {
