@@ -201,7 +201,7 @@ namespace Elneto.FE.Compression
                 // Parameters come from the table built in the constructor, so numberOfBins must be
                 // 4, 8 or 16. Any other value has no entry.
                 InterleavedKeyParameters parameters = m_keyToBinsToInterleavedParameters[oddKey][(ushort)numberOfBins];
-                oddRawDelta = (ulong)((count >> numberOfCountBitsProcessed) & (ulong)(Math.Pow(2, parameters.SourceDeltaBits) - 1));
+                oddRawDelta = (count >> numberOfCountBitsProcessed) & (ulong)(Math.Pow(2, parameters.SourceDeltaBits) - 1);
                 numberOfCountBitsProcessed += parameters.SourceDeltaBits;
 
                 oddActualDelta = PostProcessDelta(oddRawDelta, parameters);
@@ -241,7 +241,7 @@ namespace Elneto.FE.Compression
             if (evenKey != (ushort)(Math.Pow(2, NumberOfInterleavedKeyBits) - 1))
             {
                 InterleavedKeyParameters parameters = m_keyToBinsToInterleavedParameters[evenKey][(ushort)numberOfBins];
-                evenRawDelta = (ulong)((count >> numberOfCountBitsProcessed) & (ulong)(Math.Pow(2, parameters.SourceDeltaBits) - 1));
+                evenRawDelta = (count >> numberOfCountBitsProcessed) & (ulong)(Math.Pow(2, parameters.SourceDeltaBits) - 1);
                 numberOfCountBitsProcessed += parameters.SourceDeltaBits;
                 evenActualDelta = PostProcessDelta(evenRawDelta, parameters);
 
@@ -263,7 +263,7 @@ namespace Elneto.FE.Compression
                 {
                     evenImage = new double[16];
                     for (int i = 0; i < 16; i+=2)
-                        evenImage[i + 1] = even[(ushort)Math.Floor(i / 2f)];
+                        evenImage[i + 1] = even[i / 2];
                 }
             }
 
@@ -374,7 +374,7 @@ namespace Elneto.FE.Compression
                     DeltaProperties deltas = lists.DeltaProp[deltaIndex];
                     for (int encodingBitsIndex = 0; encodingBitsIndex < deltas.EncodingBits.Length; encodingBitsIndex++)
                     {
-                        if ((sbyte)(deltas.EncodingBits[encodingBitsIndex]) == key)
+                        if (deltas.EncodingBits[encodingBitsIndex] == key)
                         {
                             if (encodingBitsIndex == 0) //no compression
                             {
@@ -588,10 +588,10 @@ namespace Elneto.FE.Compression
             lock (_locker)
             {
                 // Any valid bin count passes this check. Only int.MaxValue returns null.
-                if (numberOfBins < 2147483647)
+                if (numberOfBins < int.MaxValue)
                 {
                     int nBinsIndex = CompressionConfig.GetBinIndexFromNumberOfBins(numberOfBins);
-                    ushort sourceBits = (ushort)m_configurator[tool].ConfigParameters.BinnedMeasurement[m_strBinnedMeasurement].Type[nBinsIndex].ListProp[listIndex].StartValueProp.Bits;
+                    ushort sourceBits = m_configurator[tool].ConfigParameters.BinnedMeasurement[m_strBinnedMeasurement].Type[nBinsIndex].ListProp[listIndex].StartValueProp.Bits;
                     ushort totalSource = (ushort)(sourceBits +
                         m_configurator[tool].ConfigParameters.BinnedMeasurement[m_strBinnedMeasurement].Type[nBinsIndex].ListProp[listIndex].BitsPerDelta * (numberOfBins - 1) +
                          m_configurator[tool].ConfigParameters.BinnedMeasurement[m_strBinnedMeasurement].Type[nBinsIndex].ListProp[listIndex].BitsForDecodingIds);
@@ -1090,7 +1090,7 @@ namespace Elneto.FE.Compression
                 if (ValidateParameters(tool, listIndex, numberOfBins))
                 {
                     int nBinsIndex = CompressionConfig.GetBinIndexFromNumberOfBins(numberOfBins);
-                    BitsPerDelta = (ushort)m_configurator[tool].ConfigParameters.BinnedMeasurement[m_strBinnedMeasurement].Type[nBinsIndex].ListProp[listIndex].BitsPerDelta;
+                    BitsPerDelta = m_configurator[tool].ConfigParameters.BinnedMeasurement[m_strBinnedMeasurement].Type[nBinsIndex].ListProp[listIndex].BitsPerDelta;
                 }
                 return Convert.ToInt32(BitsPerDelta);
             }
