@@ -986,11 +986,11 @@ namespace Elneto.FE.Compression
             {
                 int nBinsIndex = CompressionConfig.GetBinIndexFromNumberOfBins(numberOfBins);
 
-                CompressionConfig m_configurator = new CompressionConfig(ToolConversions.RetrieveToolNameBasedOnToolID(tool), Interleaved);
+                CompressionConfig configurator = new CompressionConfig(ToolConversions.RetrieveToolNameBasedOnToolID(tool), Interleaved);
 
-                ushort sourceBits = m_configurator.ConfigParameters.BinnedMeasurement[strBinnedMeasurement].Type[nBinsIndex].ListProp[listIndex].StartValueProp.Bits;
-                ushort deltaBits = m_configurator.ConfigParameters.BinnedMeasurement[strBinnedMeasurement].Type[nBinsIndex].ListProp[listIndex].BitsPerDelta;
-                ushort encoderBits = m_configurator.ConfigParameters.BinnedMeasurement[strBinnedMeasurement].Type[nBinsIndex].ListProp[listIndex].BitsForDecodingIds;
+                ushort sourceBits = configurator.ConfigParameters.BinnedMeasurement[strBinnedMeasurement].Type[nBinsIndex].ListProp[listIndex].StartValueProp.Bits;
+                ushort deltaBits = configurator.ConfigParameters.BinnedMeasurement[strBinnedMeasurement].Type[nBinsIndex].ListProp[listIndex].BitsPerDelta;
+                ushort encoderBits = configurator.ConfigParameters.BinnedMeasurement[strBinnedMeasurement].Type[nBinsIndex].ListProp[listIndex].BitsForDecodingIds;
                 if (sourceBits > 0 && deltaBits > 0 && encoderBits > 0)
                 {
                     inputBits = sourceBits + (numberOfBins - 1) * deltaBits + encoderBits;
