@@ -547,7 +547,7 @@ namespace Elneto.FE.Compression
 
                         for (int i = 1; i < numberOfBins; i++)
                         {
-                            // For type C compression, subtract from the previous bin. For everything else, the next bin's difference is relevant to the start bin
+                            // List C with the base delta algorithm adds every delta to the start bin. Everything else adds each delta to the previous bin.
                             if (!baseDeltaAlgorithm || listIndex != 2) { previousbin = StartLocation; }
                             StartLocation = GetNextBin(StartLocation, numberOfBins);
 
