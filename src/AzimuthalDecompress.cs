@@ -483,7 +483,7 @@ namespace Elneto.FE.Compression
                 using(AdiDB db = new AdiDB())
                 {
                     db.SilentMode = true;
-                    db.Initialize(Elneto.Utilities.ElnetoUtils.GetDefaultInsiteServer());
+                    db.Initialize(ElnetoUtils.GetDefaultInsiteServer());
 
                     m_strWellName = db.CurrentWell;
                     m_strRunNumber = db.CurrentRun;
@@ -571,7 +571,7 @@ namespace Elneto.FE.Compression
                 if (!m_bDoneOnce)
                 {
                     m_bDoneOnce = true;
-                    m_tagUDD.ConnectToDatabase(Elneto.Utilities.ElnetoUtils.GetDefaultInsiteServer());
+                    m_tagUDD.ConnectToDatabase(ElnetoUtils.GetDefaultInsiteServer());
                     m_tagUDD.ReadDownloadRecord(wellName, runAlias);
                     m_tagUDD.ShutDownDatabase();
                 }
@@ -1184,12 +1184,12 @@ namespace Elneto.FE.Compression
                 ((IDisposable)this.m_tagUDD).Dispose();
             }
 
-            if(!System.IO.Directory.Exists(ElnetoUtils.GetInsiteDataPath() + @"/ALDInterleaving"))
-                System.IO.Directory.CreateDirectory(ElnetoUtils.GetInsiteDataPath() + @"/ALDInterleaving");
+            if(!Directory.Exists(ElnetoUtils.GetInsiteDataPath() + "/ALDInterleaving"))
+                Directory.CreateDirectory(ElnetoUtils.GetInsiteDataPath() + "/ALDInterleaving");
 
             if (m_oddKeyCounter != null && m_oddKeyCounter.Count > 0)
             {
-                StreamWriter writeKeyCounter = new StreamWriter(ElnetoUtils.GetInsiteDataPath() + @"/ALDInterleaving/ALDInterleavedKeys_Odd_" + ElnetoUtils.DateTimeToELS(DateTime.Now) + ".csv");
+                StreamWriter writeKeyCounter = new StreamWriter(ElnetoUtils.GetInsiteDataPath() + "/ALDInterleaving/ALDInterleavedKeys_Odd_" + ElnetoUtils.DateTimeToELS(DateTime.Now) + ".csv");
                 foreach (ushort key in m_oddKeyCounter.Keys)
                 {
                     writeKeyCounter.WriteLine(key + "," + m_oddKeyCounter[key]);
@@ -1206,7 +1206,7 @@ namespace Elneto.FE.Compression
             }
             if (m_evenKeyCounter != null && m_evenKeyCounter.Count > 0)
             {
-                StreamWriter writeKeyCounter = new StreamWriter(ElnetoUtils.GetInsiteDataPath() + @"/ALDInterleaving/ALDInterleavedKeys_Even_" + ElnetoUtils.DateTimeToELS(DateTime.Now) + ".csv");
+                StreamWriter writeKeyCounter = new StreamWriter(ElnetoUtils.GetInsiteDataPath() + "/ALDInterleaving/ALDInterleavedKeys_Even_" + ElnetoUtils.DateTimeToELS(DateTime.Now) + ".csv");
                 foreach (ushort key in m_evenKeyCounter.Keys)
                 {
                     writeKeyCounter.WriteLine(key + "," + m_evenKeyCounter[key]);
@@ -1222,8 +1222,8 @@ namespace Elneto.FE.Compression
 
             if (m_upperKeyTypeCHistogram != null && m_lowerKeyTypeCHistogram != null)
             {
-                StreamWriter upperWrite = new StreamWriter(ElnetoUtils.GetInsiteDataPath() + @"/ALDInterleaving/UpperHistogram_" + ElnetoUtils.DateTimeToELS(DateTime.Now) + ".csv");
-                StreamWriter lowerWrite = new StreamWriter(ElnetoUtils.GetInsiteDataPath() + @"/ALDInterleaving/LowerHistogram_" + ElnetoUtils.DateTimeToELS(DateTime.Now) + ".csv");
+                StreamWriter upperWrite = new StreamWriter(ElnetoUtils.GetInsiteDataPath() + "/ALDInterleaving/UpperHistogram_" + ElnetoUtils.DateTimeToELS(DateTime.Now) + ".csv");
+                StreamWriter lowerWrite = new StreamWriter(ElnetoUtils.GetInsiteDataPath() + "/ALDInterleaving/LowerHistogram_" + ElnetoUtils.DateTimeToELS(DateTime.Now) + ".csv");
                 for (int i = 0; i < this.m_upperKeyTypeCHistogram.Length; i++)
                 {
                     upperWrite.WriteLine(i + "," + this.m_upperKeyTypeCHistogram[i]);
