@@ -43,7 +43,7 @@ namespace Elneto.FE.Compression
         private ulong[] m_lowerKeyTypeCHistogram;
         #endregion
 
-        #region Constructore/Destructor
+        #region Constructor/Destructor
 
         public AzimuthalDecompress(ToolID decompTool, bool interleavingEnabled)
         {
